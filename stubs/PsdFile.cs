@@ -8,6 +8,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using Endogine.Serialization;
+using PhotoShopFile;
 
 namespace PhotoshopFile
 {
@@ -19,7 +20,7 @@ namespace PhotoshopFile
         {
             using (BinaryReverseReader reader = new BinaryReverseReader(File.OpenRead(fileName)))
             {
-                if (Encoding.ASCII.GetString(reader.ReadBytes(4)) != "8BPS" || reader.ReadInt16() != 1)
+                if (PsdObject.ReadSignature(reader) != "8BPS" || reader.ReadInt16() != 1)
                 {
                     throw new IOException("The file is not a Photoshop PSD file.");
                 }
@@ -78,7 +79,7 @@ namespace PhotoshopFile
             while (reader.BaseStream.Position < end)
             {
                 reader.ReadBytes(4); // signature
-                string key = Encoding.ASCII.GetString(reader.ReadBytes(4));
+                string key = PsdObject.ReadSignature(reader);
                 byte[] data = reader.ReadBytes(reader.ReadInt32());
                 if (key == "lsct" || key == "lsdk")
                 {
