@@ -163,6 +163,7 @@ namespace WebApp
                                 }
                             }
 
+                            System.Drawing.Image img = ImageDecoder.DecodeImage(lr);
                             //Krijon nje XML file plotesues per secilin layer nen-tekst qe na leh te gjenerojme nje gjuhe designi
                             rootShapes.Add(new XElement("Shapes",
                                        new XAttribute("Name", (LayerName(lr.Name))),
@@ -172,21 +173,25 @@ namespace WebApp
                                        new XAttribute("Height", lr.Rect.Height),
                                         new XAttribute("Visible", lr.Visible),
                                            new XAttribute("Opacity", lr.Opacity),
-                                        new XAttribute("Source", Server.MapPath("~/psdLayersOutput/") + LayerName(lr.Name) + "_" + tempCount + ".png"),
+                                        new XAttribute("Source", img != null ? Server.MapPath("~/psdLayersOutput/") + LayerName(lr.Name) + "_" + tempCount + ".png" : ""),
                                         new XAttribute("Color", Color),
                                         new XAttribute("BorderColor", BorderColor),
                                         new XAttribute("radius", radius),
                                         new XAttribute("linethickness", linethick)));
 
-                            System.Drawing.Image img = ImageDecoder.DecodeImage(lr);
                             System.Drawing.Image imgsave = img;
-                            imgsave.Save(Server.MapPath("~/psdLayersOutput/") + LayerName(lr.Name) + "_" + tempCount + ".png");
+                            if (img != null)
+                            {
+                                imgsave.Save(Server.MapPath("~/psdLayersOutput/") + LayerName(lr.Name) + "_" + tempCount + ".png");
+                                img.Dispose();
+                            }
                             tempCount++;
                         }
                         else
                         {
                             //Images dhe Shapes duken tek layerat ri nen-nivael, pra te gjithe objektet e pallogaritur ne listen FolderOutput eshte true.
 
+                            System.Drawing.Image img = ImageDecoder.DecodeImage(lr);
                             rootImages.Add(new XElement("Images",
                                        new XAttribute("Name", (LayerName(lr.Name))),
                                         new XAttribute("X", lr.Rect.X),
@@ -195,12 +200,12 @@ namespace WebApp
                                        new XAttribute("Height", lr.Rect.Height),
                                        new XAttribute("Visible", lr.Visible),
                                        new XAttribute("Opacity", lr.Opacity),
-                                        new XAttribute("Source", Server.MapPath("~/psdLayersOutput/") + LayerName(lr.Name) + "_" + tempCount + ".png")));
-                            System.Drawing.Image img = ImageDecoder.DecodeImage(lr);
+                                        new XAttribute("Source", img != null ? Server.MapPath("~/psdLayersOutput/") + LayerName(lr.Name) + "_" + tempCount + ".png" : "")));
                             if(img != null)
                             {
                                 System.Drawing.Image imgsave = img;
                                 imgsave.Save(Server.MapPath("~/psdLayersOutput/") + LayerName(lr.Name) + "_" + tempCount + ".png");
+                                img.Dispose();
                                 tempCount++;
                             }
                             

@@ -86,7 +86,7 @@ test('image layers, in and out of groups, are listed with their PNGs', async () 
   assert.deepStrictEqual(colours, [[10, 6, 255, 0, 0, 255], [5, 4, 0, 0, 255, 128], [3, 3, 0, 255, 0, 255]]);
 });
 
-test('shape layers give their fill, border, radius and line thickness', async () => {
+test('shape layers give their fill, border, radius and line thickness, and one with no pixels no PNG', async () => {
   const units = value => ({ value, units: 'Pixels' });
   const status = await upload('shapes.psd', psd([
     {
@@ -100,14 +100,16 @@ test('shape layers give their fill, border, radius and line thickness', async ()
       vectorFill: { type: 'color', color: { r: 0, g: 255, b: 0 } },
       effects: { stroke: [{ enabled: true, size: units(2), color: { r: 0, g: 0, b: 255 } }] },
     },
+    { name: 'Empty', vectorMask: { paths: [] }, vectorFill: { type: 'color', color: { r: 0, g: 0, b: 0 } } },
   ]));
   assert.strictEqual(status, 'Upload status: File uploaded!');
   const shapes = elements('shapes.shapes.xml', 'Shapes');
   assert.deepStrictEqual(shapes.map(s => [s.Name, s.X, s.Y, s.Width, s.Height, s.Color, s.BorderColor, s.radius, s.linethickness]), [
     ['Button', '4', '5', '20', '10', 'ff0080ff', 'ffff0000', '8', '3'],
     ['Badge', '30', '2', '8', '8', 'ff00ff00', 'ff0000ff', '0', '2'],
+    ['Empty', '0', '0', '0', '0', 'ff000000', '', '0', '0'],
   ]);
-  assert.deepStrictEqual(shapes.map(s => PNG.sync.read(fs.readFileSync(s.Source)).width), [20, 8]);
+  assert.deepStrictEqual(shapes.map(s => s.Source && PNG.sync.read(fs.readFileSync(s.Source)).width), [20, 8, '']);
 });
 
 test('text layers give their text, font, size, leading and colour', async () => {
