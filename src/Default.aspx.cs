@@ -17,7 +17,7 @@ namespace WebApp
 {
     public partial class Default : System.Web.UI.Page
     {
-        private object _d;
+        private object _returnedObject;
 
         protected void Page_Load(object sender, EventArgs e)
         {
@@ -307,11 +307,11 @@ namespace WebApp
         {
             get
             {
-                return _d;
+                return _returnedObject;
             }
             set
             {
-                _d = value;
+                _returnedObject = value;
             }
         }
 
