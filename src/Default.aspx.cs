@@ -79,7 +79,6 @@ namespace WebApp
                             double fSize = (double)PhotoshopFile.LayerResources.TdTaParser.query(_stylesheetData, "FontSize");
                             string fam = PhotoshopFile.LayerResources.TdTaParser.getString(((List<object>)TypeToolObject.StylesheetReader.getFontSet())[Convert.ToInt32(PhotoshopFile.LayerResources.TdTaParser.query(_stylesheetData, "Font").ToString())], "Name$");
                             string txt = TypeToolObject.StylesheetReader.Text;
-                            int ind = 0;
                             double lineHeight = (double)PhotoshopFile.LayerResources.TdTaParser.query(_stylesheetData, "Leading");
                             string cl = PhotoshopFile.LayerResources.TdTaParser.getColor(_stylesheetData, "FillColor").Name;
                             rootTexts.Add(new XElement("Text",
@@ -179,10 +178,9 @@ namespace WebApp
                                         new XAttribute("radius", radius),
                                         new XAttribute("linethickness", linethick)));
 
-                            System.Drawing.Image imgsave = img;
                             if (img != null)
                             {
-                                imgsave.Save(Server.MapPath("~/psdLayersOutput/") + LayerName(lr.Name) + "_" + tempCount + ".png");
+                                img.Save(Server.MapPath("~/psdLayersOutput/") + LayerName(lr.Name) + "_" + tempCount + ".png");
                                 img.Dispose();
                             }
                             tempCount++;
@@ -203,8 +201,7 @@ namespace WebApp
                                         new XAttribute("Source", img != null ? Server.MapPath("~/psdLayersOutput/") + LayerName(lr.Name) + "_" + tempCount + ".png" : "")));
                             if(img != null)
                             {
-                                System.Drawing.Image imgsave = img;
-                                imgsave.Save(Server.MapPath("~/psdLayersOutput/") + LayerName(lr.Name) + "_" + tempCount + ".png");
+                                img.Save(Server.MapPath("~/psdLayersOutput/") + LayerName(lr.Name) + "_" + tempCount + ".png");
                                 img.Dispose();
                                 tempCount++;
                             }
@@ -281,8 +278,7 @@ namespace WebApp
         {
             byte[] arr = ConvertDoubleToByteArray(val);
             Stream stream = new MemoryStream(arr);
-            BinaryReverseReader _reader = new BinaryReverseReader(stream);
-            return _reader;
+            return new BinaryReverseReader(stream);
         }
 
         public unsafe double ReadPSDDouble(BinaryReverseReader br)
@@ -299,8 +295,7 @@ namespace WebApp
 
         private string LayerName(string name)
         {
-            string str_clean = Regex.Replace(name, @"[^\p{L}\p{N}]+", "");
-            return str_clean;
+            return Regex.Replace(name, @"[^\p{L}\p{N}]+", "");
         }
 
         public object ReturnedObject
