@@ -374,8 +374,8 @@ namespace WebApp
 
             RawLayerInfo layerInfo = (RawLayerInfo)info;
             //Create a stream from the bytes for the reader
-            Stream stream1 = new MemoryStream(layerInfo.Data);
-            BinaryReverseReader _reader = new BinaryReverseReader(stream1);
+            Stream stream = new MemoryStream(layerInfo.Data);
+            BinaryReverseReader _reader = new BinaryReverseReader(stream);
 
             if (layerInfo.Key == "vogk")
             {
@@ -402,7 +402,7 @@ namespace WebApp
                 {
                     if (layerInfo.Key == "SoCo")
                     {
-                        int l = _reader.ReadInt32();
+                        int Version = _reader.ReadInt32();
                     }
                 }
             }
